@@ -28,7 +28,7 @@ namespace Update
         string ProgPath; 
 
         /* Uses library coredll.dll, present in every CE device... */
-        [DllImport("coredll.dll", SetLastError = true)]
+        [DllImport("coredll.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         static extern bool SHGetSpecialFolderPath(int hwndOwner, char[] lpszPath, int nFolder, bool fCreate);
 
         private String ParseString(string Source)
@@ -119,8 +119,8 @@ namespace Update
                         NewLine.FileLocation = Reader.GetAttribute("location");
                         NewLine.FileInstallDir = ParseString(Reader.GetAttribute("installdir"));
                         if (NewLine.FileInstallDir != null)
-                            if (!NewLine.FileInstallDir.EndsWith("\\"))
-                                NewLine.FileInstallDir += "\\";
+                            if (!NewLine.FileInstallDir.EndsWith(Path.DirectorySeparatorChar))
+                                NewLine.FileInstallDir += Path.DirectorySeparatorChar;
                         NewLine.FileVersion = int.Parse(Reader.GetAttribute("version"));
                         Lines.Add(NewLine);
                     }

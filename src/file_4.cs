@@ -92,7 +92,7 @@ namespace Update
             while ((currentline = ListRemote.EnumNewFiles(ref EnumAt, ListLocal)) != null)
             {
                 string url_source = RemoteRoot + AddString(currentline.FileLocation, "/") + currentline.FileName;
-                string file_dest = Temp + AddString(currentline.FileLocation, "\\") + currentline.FileName;
+                string file_dest = Temp + AddString(currentline.FileLocation, Path.DirectorySeparatorChar.ToString()) + currentline.FileName;
                 try
                 {
                     Directory.CreateDirectory(Temp + currentline.FileLocation);
@@ -112,7 +112,7 @@ namespace Update
             for (int i = 0; i < ListCopy.Count; i++)
             {
                 DefinitionFile.Line currentline = ((DefinitionFile.Line)ListCopy[i]);
-                string file_source = Temp + AddString(currentline.FileLocation, "\\") + currentline.FileName;
+                string file_source = Temp + AddString(currentline.FileLocation, Path.DirectorySeparatorChar.ToString()) + currentline.FileName;
                 string file_dest = currentline.FileInstallDir + currentline.FileName;
                 try
                 {
@@ -168,8 +168,8 @@ namespace Update
                 LogWriter = new StreamWriter(new FileStream(LogFile, FileMode.Create));
             /* The last character is always one for adequate concatenation */
             RemoteRoot = AddString(RemoteRoot, "/");
-            LocalDefPath = AddString(LocalDefPath, "\\");
-            Temp = AddString(Temp, "\\");
+            LocalDefPath = AddString(LocalDefPath, Path.DirectorySeparatorChar.ToString());
+            Temp = AddString(Temp, Path.DirectorySeparatorChar.ToString());
             int Result = 0;
             try
             {
