@@ -18,6 +18,7 @@ namespace Update.Tests
         string App;
         string Temp;
         string LogFile;
+        string Device;
         string Url;
         HttpListener Listener;
 
@@ -28,6 +29,7 @@ namespace Update.Tests
             App = Path.Combine(Root, "app");
             Temp = Path.Combine(Root, "tmp");
             LogFile = Path.Combine(Root, "update.log");
+            Device = Path.Combine(Root, "device");
             Directory.CreateDirectory(Repository);
             Directory.CreateDirectory(Path.Combine(App, "bin"));
             /* A free port for the repository */
@@ -88,7 +90,7 @@ namespace Update.Tests
             Start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Update.dll"));
             foreach (string Arg in Args)
                 Start.ArgumentList.Add(Arg);
-            Start.Environment["COREDLL_ROOT"] = Path.Combine(Root, "device");
+            Start.Environment["COREDLL_ROOT"] = Device;
             using (Process Update = Process.Start(Start))
             {
                 Update.WaitForExit();
@@ -175,7 +177,6 @@ namespace Update.Tests
         [Fact]
         public void SpecialFoldersAreTheDevicesFolders()
         {
-            string Device = Path.Combine(Root, "device");
             Directory.CreateDirectory(Path.Combine(Device, "Windows"));
             Directory.CreateDirectory(Path.Combine(Device, "Program Files", "MyApp"));
             Publish("readme.txt", "read me");
